@@ -1,0 +1,13 @@
+namespace MiviBex.CSharpAnalyzer.Models;
+
+internal enum ResponseType
+{
+    Ready,
+    Error,
+    IndexStarted,
+    Progress,
+    Warning,
+    NodeBatch,
+    EdgeBatch,
+    IndexComplete
+}
