@@ -59,7 +59,7 @@ public static class Program
         try
         {
             var instance = MSBuildLocator.RegisterDefaults();
-            await outputWriter.Send(ResponseType.SdkReady, null, null, null, null, instance.Version.ToString(), RuntimeInformation.FrameworkDescription);
+            await outputWriter.Send(ResponseType.Ready, null, null, null, null, instance.Version.ToString(), RuntimeInformation.FrameworkDescription);
             return true;
         }
         catch (Exception exception)
@@ -97,7 +97,7 @@ public static class Program
         {
             (int nodes, int edges) = await Indexer.Run(request, output, token);
             complete();
-            await output.Send(ResponseType.Done, request.request_id, request.project_id, null!, null, null, null, null!, null!, null!, null, null, nodes, edges, request.change_seq);
+            await output.Send(ResponseType.IndexComplete, request.request_id, request.project_id, null!, null, null, null, null!, null!, null!, null, null, nodes, edges, request.change_seq);
             return;
         } catch (OperationCanceledException)
         {

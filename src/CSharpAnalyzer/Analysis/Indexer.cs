@@ -72,9 +72,9 @@ internal static class Indexer
         var runtime = new RuntimeConnections(types, compilations.Select(c => (c.Key, c.Value)), Resolve, (from, target) => from == target || dependencies[from].Contains(target), token);
         if (!request.full_index && runtime.HasConnections) affected.UnionWith(projects.Select(p => p.Id));
         foreach (var warning in loaded.Warnings) await output.Warning(request, warning);
-        await output.Send(ResponseType.Ready, request.request_id, request.project_id,
-            affected: affected.Where(scopes.ContainsKey).Select(Scope).ToArray(), scopes: scopes.Values.ToArray(),
-            watch_roots: projects.Select(p => Path.GetDirectoryName(p.FilePath)).Concat(projects.SelectMany(p => p.Documents).Where(d => !string.IsNullOrEmpty(d.FilePath)).Select(d => Path.GetDirectoryName(d.FilePath))).Distinct().ToArray());
+        await output.Send(ResponseType.IndexStarted, request.request_id, request.project_id,
+            affectedScopes: affected.Where(scopes.ContainsKey).Select(id => scopes[id]).ToArray(), allScopes: scopes.Values.ToArray(),
+            watchRoots: projects.Select(p => Path.GetDirectoryName(p.FilePath)).Concat(projects.SelectMany(p => p.Documents).Where(d => !string.IsNullOrEmpty(d.FilePath)).Select(d => Path.GetDirectoryName(d.FilePath))).Distinct().ToArray());
         foreach (var project in projects.Where(p => affected.Contains(p.Id)))
         {
             var id = project.Id; var compilation = compilations[id];
