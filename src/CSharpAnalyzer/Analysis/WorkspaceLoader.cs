@@ -24,7 +24,6 @@ internal static class WorkspaceLoader
         {
             foreach (string path in paths)
             {
-                token.ThrowIfCancellationRequested();
                 if (workspace.CurrentSolution.Projects.Any(p => Utils.SamePath(p.FilePath, path))) continue;
                 await output.Send(ResponseType.Progress, request.request_id, request.project_id, stage: "load", detail: path);
                 int seen = workspace.Diagnostics.Count;
