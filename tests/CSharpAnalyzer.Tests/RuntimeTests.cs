@@ -27,7 +27,10 @@ public class RuntimeTests
                 {
                     public Task<string> Handle(Ping request, CancellationToken cancellationToken) => Task.FromResult(request.Text);
                 }
-                public static class Setup { public static void Register(IServiceCollection services) => services.AddScoped<IA, A1>(); }
+                public interface IP<T> { void Put(T value); }
+                public class P1<T> : IP<T> { public void Put(T value) { } }
+                public class P2 : IP<int> { public void Put(int value) { } }
+                public static class Setup { public static void Register(IServiceCollection services) => services.AddScoped<IA, A1>().AddScoped(typeof(IP<>), typeof(P1<>)); }
                 """),
             ("Svc/Svc.csproj", Worker.Project("<ProjectReference Include=\"../Core/Core.csproj\" />")),
             ("Svc/Caller.cs", "namespace Svc; public class Caller { public Task<string> Call(MediatR.ISender sender) => sender.Send(new Core.Ping(\"x\")); }"));
@@ -43,7 +46,8 @@ public class RuntimeTests
             "dispatches csharp:Svc/Svc.csproj:net10.0:Debug:AnyCPU:M:Svc.Caller.Call(MediatR.ISender) " + Core + "PingHandler.Handle(Core.Ping,System.Threading.CancellationToken)",
             $"implements {Core}IA.Run {Core}A1.Run",
             $"implements {Core}IB.Go {Core}B1.Go",
-            $"implements {Core}IB.Go {Core}B2.Go"], edges);
+            $"implements {Core}IB.Go {Core}B2.Go",
+            $"implements {Core}IP`1.Put(`0) {Core}P1`1.Put(`0)"], edges);
         var contract = worker.Lines.Items("node_batch", "r").Single(n => n.Str("id") == Core + "IA.Run");
         Assert.Equal("empty", contract.GetProperty("execution_flow").Str("status"));
     }

@@ -59,6 +59,9 @@ internal sealed class RuntimeConnections
             {
                 token.ThrowIfCancellationRequested();
                 var key = TypeId(contract, type.Project);
+                // An open generic registration (`typeof(IPipe<,>)`) covers each constructed form not registered itself.
+                if (!registrations.ContainsKey(key) && !unknownRegistrations.Contains(key))
+                    key = TypeId(contract.OriginalDefinition, type.Project);
                 // A contract never registered, or registered without a known implementation type,
                 // admits every implementation; otherwise only the registered ones count.
                 var scopedType = registrations.GetValueOrDefault(key);
@@ -150,7 +153,7 @@ internal sealed class RuntimeConnections
         if (invocation.Arguments.Any(static a => a.Parameter?.Name is "implementationFactory" or "implementationInstance"))
             implementation = null;
 
-        var serviceId = TypeId(service, project);
+        var serviceId = TypeId(service.IsUnboundGenericType ? service.OriginalDefinition : service, project);
         if (implementation is null)
         {
             unknownRegistrations.Add(serviceId);
