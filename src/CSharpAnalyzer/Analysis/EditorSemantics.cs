@@ -18,30 +18,30 @@ static class EditorSemantics
         CancellationToken token)
     {
         var metadata = new EditorMetadata();
-        foreach (var token2 in root.DescendantTokens(span))
+        foreach (var identifier in root.DescendantTokens(span))
         {
             token.ThrowIfCancellationRequested();
-            if (!span.Contains(token2.Span) || !(token2.IsKind(SyntaxKind.IdentifierToken))) continue;
-            var node = token2.Parent;
+            if (!span.Contains(identifier.Span) || !identifier.IsKind(SyntaxKind.IdentifierToken)) continue;
+            var node = identifier.Parent;
             var symbol = node switch
             {
                 SimpleNameSyntax name => model.GetSymbolInfo(name, token).Symbol,
-                VariableDeclaratorSyntax declarator when declarator.Identifier == token2 => model.GetDeclaredSymbol(declarator, token),
-                ParameterSyntax parameter when parameter.Identifier == token2 => model.GetDeclaredSymbol(parameter, token),
+                VariableDeclaratorSyntax declarator when declarator.Identifier == identifier => model.GetDeclaredSymbol(declarator, token),
+                ParameterSyntax parameter when parameter.Identifier == identifier => model.GetDeclaredSymbol(parameter, token),
                 TypeParameterSyntax type => model.GetDeclaredSymbol(type, token),
-                MethodDeclarationSyntax methodDeclaration when methodDeclaration.Identifier == token2 => model.GetDeclaredSymbol(methodDeclaration, token),
-                ConstructorDeclarationSyntax constructor when constructor.Identifier == token2 => model.GetDeclaredSymbol(constructor, token),
-                LocalFunctionStatementSyntax local when local.Identifier == token2 => model.GetDeclaredSymbol(local, token),
+                MethodDeclarationSyntax methodDeclaration when methodDeclaration.Identifier == identifier => model.GetDeclaredSymbol(methodDeclaration, token),
+                ConstructorDeclarationSyntax constructor when constructor.Identifier == identifier => model.GetDeclaredSymbol(constructor, token),
+                LocalFunctionStatementSyntax local when local.Identifier == identifier => model.GetDeclaredSymbol(local, token),
                 SingleVariableDesignationSyntax designation => model.GetDeclaredSymbol(designation, token),
-                ForEachStatementSyntax foreachStatement when foreachStatement.Identifier == token2 => model.GetDeclaredSymbol(foreachStatement, token),
-                CatchDeclarationSyntax catchDeclaration when catchDeclaration.Identifier == token2 => model.GetDeclaredSymbol(catchDeclaration, token),
+                ForEachStatementSyntax foreachStatement when foreachStatement.Identifier == identifier => model.GetDeclaredSymbol(foreachStatement, token),
+                CatchDeclarationSyntax catchDeclaration when catchDeclaration.Identifier == identifier => model.GetDeclaredSymbol(catchDeclaration, token),
                 _ => null
             };
             if (symbol is IAliasSymbol alias) symbol = alias.Target;
-            var kind = node is IdentifierNameSyntax { IsVar: true } && node.Parent is VariableDeclarationSyntax or ForEachStatementSyntax or DeclarationExpressionSyntax && token2.Text == "var"
+            var kind = node is IdentifierNameSyntax { IsVar: true } && node.Parent is VariableDeclarationSyntax or ForEachStatementSyntax or DeclarationExpressionSyntax && identifier.Text == "var"
                 ? null
                 : Kind(symbol);
-            var lineSpan = root.SyntaxTree.GetLineSpan(token2.Span).Span;
+            var lineSpan = root.SyntaxTree.GetLineSpan(identifier.Span).Span;
             var start = lineSpan.Start;
             var end = lineSpan.End;
             if (kind is not null)
@@ -53,7 +53,7 @@ static class EditorSemantics
             var method = symbol as IMethodSymbol;
             if (creation is ObjectCreationExpressionSyntax objectCreation)
             {
-                if (ConstructorName(objectCreation.Type) == token2)
+                if (ConstructorName(objectCreation.Type) == identifier)
                     method = model.GetSymbolInfo(objectCreation, token).Symbol as IMethodSymbol;
             }
             if (node is SimpleNameSyntax && method is not null)

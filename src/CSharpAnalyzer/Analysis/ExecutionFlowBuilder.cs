@@ -338,8 +338,8 @@ internal static class ExecutionFlowBuilder
             Branch(block.FallThroughSuccessor, false);
             Branch(block.ConditionalSuccessor, true);
         }
-        var unreachable = blocks.Where(Cleanup);
-        var cleanupNodes = unreachable.SelectMany(b => partsByBlock[b.Ordinal]).Select(n => n.id).ToHashSet();
+        var cleanupBlocks = blocks.Where(Cleanup);
+        var cleanupNodes = cleanupBlocks.SelectMany(b => partsByBlock[b.Ordinal]).Select(n => n.id).ToHashSet();
         flow.nodes.RemoveAll(n => cleanupNodes.Contains(n.id));
         flow.edges.RemoveAll(e => cleanupNodes.Contains(e.source) || cleanupNodes.Contains(e.target));
         string Unhandled()

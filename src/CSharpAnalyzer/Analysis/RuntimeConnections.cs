@@ -64,8 +64,8 @@ internal sealed class RuntimeConnections
                     key = TypeId(contract.OriginalDefinition, type.Project);
                 // A contract never registered, or registered without a known implementation type,
                 // admits every implementation; otherwise only the registered ones count.
-                var scopedType = registrations.GetValueOrDefault(key);
-                var inContainer = scopedType is null || unknownRegistrations.Contains(key) || scopedType.Contains(ScopedType(type.Project, type.Symbol));
+                var registered = registrations.GetValueOrDefault(key);
+                var inContainer = registered is null || unknownRegistrations.Contains(key) || registered.Contains(ScopedType(type.Project, type.Symbol));
                 foreach (var method in contract.GetMembers().OfType<IMethodSymbol>())
                 {
                     if (type.Symbol.FindImplementationForInterfaceMember(method) is not IMethodSymbol implementation || implementation.IsAbstract || resolveMethod(implementation, type.Project) is not { } concrete)
