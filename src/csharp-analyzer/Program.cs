@@ -97,18 +97,15 @@ public static class Program
         {
             (int nodes, int edges) = await Indexer.Run(request, output, token);
             complete();
-            await output.Send(ResponseType.IndexComplete, request.request_id, request.project_id, null!, null, null, null, null!, null!, null!, null, null, nodes, edges, request.change_seq);
-            return;
+            await output.Send(ResponseType.IndexComplete, request.request_id, request.project_id, nodes: nodes, edges: edges, changeSeq: request.change_seq);
         } catch (OperationCanceledException)
         {
             complete();
             await output.Send(ResponseType.Error, request.request_id, request.project_id, ErrorCode.Cancelled, "Indexing cancelled.");
-            return;
         } catch (Exception exception)
         {
             complete();
             await output.Send(ResponseType.Error, request.request_id, request.project_id, ErrorCode.IndexFailed, exception.Message);
-            return;
         }
     }
 }

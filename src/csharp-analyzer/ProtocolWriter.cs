@@ -44,7 +44,7 @@ internal sealed class ProtocolWriter
     {
         string json = JsonSerializer.Serialize(new
         {
-            version = version,
+            version,
             type,
             request_id = request.request_id,
             project_id = request.project_id,

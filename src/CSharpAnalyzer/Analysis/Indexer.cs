@@ -69,7 +69,7 @@ internal static class Indexer
                 if (TopLevelSpan(root) is { } && compilation.GetEntryPoint(token) is { } entry) Add(entry, id, EntryPointId(scopes[id]));
             }
         }
-        var runtime = new RuntimeConnections(types, compilations.Select(c => (c.Key, c.Value)), Resolve, (from, target) => from == target || dependencies[from].Contains(target), token);
+        var runtime = new RuntimeConnections(types, compilations.Select(c => (c.Key, c.Value)), Resolve, Visible, token);
         if (!request.full_index && runtime.HasConnections) affected.UnionWith(projects.Select(p => p.Id));
         foreach (var warning in loaded.Warnings) await output.Warning(request, warning);
         await output.Send(ResponseType.IndexStarted, request.request_id, request.project_id,
